@@ -87,7 +87,8 @@ public class ConnectorTests
         listener.Stop();
         var stream = client.GetStream();
         var head = new List<byte>();
-        while (!Encoding.Latin1.GetString(head.ToArray()).EndsWith("\r\n\r\n")) head.Add((byte)stream.ReadByte());
+        for (int c; !Encoding.Latin1.GetString(head.ToArray()).EndsWith("\r\n\r\n") && (c = stream.ReadByte()) >= 0;)
+            head.Add((byte)c);
         Assert.Equal("POST /_minionrpc HTTP/1.0\r\nHost: 127.0.0.1\r\nContent-Type: application/octet-stream\r\n\r\n",
             Encoding.Latin1.GetString(head.ToArray()));
 
