@@ -23,7 +23,7 @@ public readonly struct SubwordToken(string text, TimeSpan start, TimeSpan end, i
     public readonly int TimestampId = timestampId;
 
     /// <summary>
-    /// Legacy tokens without both ids get -1 for each, so they count as timestamps and are skipped.
+    /// Legacy tokens without ids get Id 0 and TimestampId -1, so they are neither timestamps nor newlines.
     /// </summary>
     public bool IsTimestamp => Id == TimestampId;
     /// <summary>

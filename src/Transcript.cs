@@ -115,7 +115,7 @@ public class Transcript
                     tok["Text"] is JToken tt ? tt.Value<string>() : null,
                     TokenTimeToTimeSpan(tok["Start"]),
                     TokenTimeToTimeSpan(tok["End"]),
-                    tok["Id"] is JToken id ? id.Value<int>() : -1,
+                    tok["Id"] is JToken id ? id.Value<int>() : 0,
                     tok["TimestampId"] is JToken tid ? tid.Value<int>() : -1
                     ))??[])
                 }).ToArray();

@@ -64,7 +64,7 @@ public class TranscriptTests
                   { "Text": ".", "Start": 250, "End": 260, "Id": 3, "TimestampId": 7 },
                   { "Text": "\n", "Start": 260, "End": 270, "Id": 4, "TimestampId": 7 },
                   { "Text": " so", "Start": 270, "End": 300, "Id": 5, "TimestampId": 7 },
-                  { "Text": " lost", "Start": 300, "End": 310 } ] },
+                  { "Text": " now", "Start": "00:00:03", "End": "00:00:03.1" } ] },
               { "Text": "", "Start": "00:00:04", "End": "00:00:05" } ] }
             """);
         var t = Transcript.Load(file);
@@ -72,7 +72,7 @@ public class TranscriptTests
         Assert.Equal(S(5), t.Length);
         Assert.Equal((" onephone.", S(1), S(4), 0.5),
             (t.Segments[0].Text, t.Segments[0].Start, t.Segments[0].End, t.Segments[0].Probability));
-        Assert.Equal([(" onephone.", S(1.5), S(2.6)), ("\n", S(0), S(0)), (" so", S(2.7), S(3))],
+        Assert.Equal([(" onephone.", S(1.5), S(2.6)), ("\n", S(0), S(0)), (" so", S(2.7), S(3)), (" now", S(3), S(3.1))],
             Words(t.Segments[0]));
         Assert.Empty(t.Segments[1].Words);
     }
