@@ -122,7 +122,7 @@ public class Transcript
         }
         // Length comes from the last segment's End, so segments are assumed to be in time order.
         result.CalculateLength();
-            return result;
+        return result;
     }
 
     private static TimeSpan ParseTimeSpan(JToken token)

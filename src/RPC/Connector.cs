@@ -63,7 +63,7 @@ public class Connector
             await Task.Delay(1000);
             try
             {
- 		await ConnectToServerAsync(url, onConnect, onListen);
+                await ConnectToServerAsync(url, onConnect, onListen);
 
                 WarnConnect = true;
             }
