@@ -6,7 +6,7 @@ namespace WhisperCli;
 
 /// <summary>
 /// One raw decoder token from the transcriber pipeline. May be a full word with a
-/// leading space (" hello"), a subword continuation (" one" + "phone" → "onephone"),
+/// leading space (" hello"), a subword continuation (" tele" + "phone" → " telephone"),
 /// a punctuation mark (".", ",", "!"), or a special timestamp / newline marker.
 /// </summary>
 /// <param name="text">decoded token text, may include leading space and punctuation</param>

@@ -74,7 +74,7 @@ public class TranscriptSegment
 public class TranscriptWord
 {
     /// <summary>
-    /// Keeps the leading space of the first piece, e.g. " one" + "phone" gives " onephone".
+    /// Keeps the leading space of the first piece, e.g. " tele" + "phone" gives " telephone".
     /// </summary>
     public string Text { get; set; }
     public TimeSpan Start { get; set; }

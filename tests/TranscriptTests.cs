@@ -56,10 +56,10 @@ public class TranscriptTests
     {
         var file = Write("{" + Head + """
             "Segments": [
-              { "Text": " onephone.", "Start": "00:00:01", "End": "00:00:04", "Probability": 0.5,
+              { "Text": " telephone.", "Start": "00:00:01", "End": "00:00:04", "Probability": 0.5,
                 "Tokens": [
                   { "Text": "[_TT_100]", "Start": 100, "End": 100, "Id": 7, "TimestampId": 7 },
-                  { "Text": " one", "Start": 150, "End": 200, "Id": 1, "TimestampId": 7 },
+                  { "Text": " tele", "Start": 150, "End": 200, "Id": 1, "TimestampId": 7 },
                   { "Text": "phone", "Start": "00:00:02", "End": "00:00:02.5", "Id": 2, "TimestampId": 7 },
                   { "Text": ".", "Start": 250, "End": 260, "Id": 3, "TimestampId": 7 },
                   { "Text": "\n", "Start": 260, "End": 270, "Id": 4, "TimestampId": 7 },
@@ -70,9 +70,9 @@ public class TranscriptTests
         var t = Transcript.Load(file);
         AssertHead(t, file);
         Assert.Equal(S(5), t.Length);
-        Assert.Equal((" onephone.", S(1), S(4), 0.5),
+        Assert.Equal((" telephone.", S(1), S(4), 0.5),
             (t.Segments[0].Text, t.Segments[0].Start, t.Segments[0].End, t.Segments[0].Probability));
-        Assert.Equal([(" onephone.", S(1.5), S(2.6)), ("\n", S(0), S(0)), (" so", S(2.7), S(3)), (" now", S(3), S(3.1))],
+        Assert.Equal([(" telephone.", S(1.5), S(2.6)), ("\n", S(0), S(0)), (" so", S(2.7), S(3)), (" now", S(3), S(3.1))],
             Words(t.Segments[0]));
         Assert.Empty(t.Segments[1].Words);
     }
